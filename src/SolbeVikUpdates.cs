@@ -12,7 +12,8 @@ using System.Net.Cache;
 
 internal static class SolbeVikUpdates
 {
-    private const string BaseUrl = "https://game-updates.example/updates/";
+    private static readonly string BaseUrl =
+        Environment.GetEnvironmentVariable("SOLBEVIK_UPDATE_URL") ?? "https://game-updates.example/updates/";
     private const string VersionFile = ".solbevik-content-version";
     private const string PreviousVersionFile = ".solbevik-version";
     private const string PendingFile = ".solbevik-update-pending";
