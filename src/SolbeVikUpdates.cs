@@ -255,7 +255,7 @@ internal static class SolbeVikUpdates
         if(!string.Equals(Path.GetFileName(stage), StageDirectory,
                StringComparison.OrdinalIgnoreCase) ||
             !Regex.IsMatch(Path.GetFileName(helper),
-                @"\AXPOWER-UpdateHelper-[0-9a-f]{32}\.exe\z"))
+                @"\ASOLBEVIK-UpdateHelper-[0-9a-f]{32}\.exe\z"))
             throw new IOException("Invalid SOLBEVIK helper location.");
         string root = Path.GetDirectoryName(stage);
         RejectReparsePoint(stage);

@@ -3,10 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using Xunit;
 
-// Runs SolbeVikUpdates as the launcher's UpdateClient calls it, against the
+// Runs SolbeVikUpdates as the launcher's UpdateClient and helper start call it, against the
 // update server's stand-in on 127.0.0.1.
 public class UpdaterTests : IDisposable
 {
@@ -110,6 +111,50 @@ public class UpdaterTests : IDisposable
         Assert.False(SolbeVikUpdates.NeedsRecovery(game));
         Write(game, ".solbevik-update-pending", "3");
         Assert.True(SolbeVikUpdates.NeedsRecovery(game));
+    }
+
+    [Fact]
+    public void ApplyDefersTheLauncherToAHelperCopyThatReplacesIt()
+    {
+        string built = typeof(SolbeVikUpdates).Assembly.Location;
+        File.Copy(built, Path.Combine(release, "SOLBEVIK-Launcher.exe"));
+        Write(release, "client.cfg", "new config");
+        Write(game, "SOLBEVIK-Launcher.exe", "old launcher");
+        using(new UpdateServer(release, 5, Port))
+            Assert.Null(SolbeVikUpdates.Apply(game, (label, percent) => { }));
+        Assert.Equal("new config", Read(game, "client.cfg"));
+        Assert.Equal("old launcher", Read(game, "SOLBEVIK-Launcher.exe"));
+        Assert.Equal("5", Read(game, ".solbevik-update-pending"));
+        string stage = Path.Combine(game, ".solbevik-update-stage");
+        Assert.True(File.Exists(Path.Combine(stage, "launcher-manifest.txt")));
+        string helper = Assert.Single(Directory.GetFiles(stage, "SOLBEVIK-UpdateHelper-*.exe"));
+
+        // The helper process runs FinishLauncherUpdate from its own copy, so it is loaded here in
+        // an AppDomain of its own.
+        AppDomain domain = AppDomain.CreateDomain("helper", null, AppDomain.CurrentDomain.SetupInformation);
+        try
+        {
+            domain.SetData("helper", helper);
+            domain.DoCallBack(HelperCopy.FinishLauncherUpdate);
+        }
+        finally
+        {
+            AppDomain.Unload(domain);
+        }
+        Assert.Equal(File.ReadAllBytes(built), File.ReadAllBytes(Path.Combine(game, "SOLBEVIK-Launcher.exe")));
+        Assert.Equal("5", Read(game, ".solbevik-content-version"));
+        Assert.False(File.Exists(Path.Combine(game, ".solbevik-update-pending")));
+    }
+
+    private static class HelperCopy
+    {
+        internal static void FinishLauncherUpdate()
+        {
+            Assembly helper = Assembly.LoadFrom((string)AppDomain.CurrentDomain.GetData("helper"));
+            // No process has this id, so the helper does not wait for its parent to close.
+            helper.GetType("SolbeVikUpdates").GetMethod("FinishLauncherUpdate", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { int.MaxValue });
+        }
     }
 
     private static byte[] Signed(params string[] names)
