@@ -39,19 +39,19 @@ internal static class SolbeVikUpdates
     {
         // The lock file lives in the game root, and RejectReparsePoint keeps it from being
         // redirected elsewhere.
-        string launcherDataFolder = Path.Combine(root, ".solbevik-update.lock");
-        RejectReparsePoint(launcherDataFolder);
+        string lockFile = Path.Combine(root, ".solbevik-update.lock");
+        RejectReparsePoint(lockFile);
         using(
             // A second launcher instance fails instead of updating files under an active game.
             FileStream handle = new FileStream(
-                launcherDataFolder,
+                lockFile,
                 FileMode.OpenOrCreate,
                 FileAccess.ReadWrite,
                 FileShare.None)
         )
         {
             return
-                // The setup is applied under the same lock that prevents two launchers from updating together
+                // The update is applied under the same lock that prevents two launchers from updating together
                 ApplyLocked(root, progress);
         }
     }
@@ -59,7 +59,7 @@ internal static class SolbeVikUpdates
         string root,
         Action<string, int> progress)
     {
-        byte[] setup;
+        byte[] signedManifest;
         using(MemoryStream envelope = new MemoryStream())
         {
             Download(
@@ -67,10 +67,10 @@ internal static class SolbeVikUpdates
                 envelope,
                 512L * 1024,
                 null);
-            setup = envelope.ToArray();
+            signedManifest = envelope.ToArray();
         }
         int manifestRelease;
-        var signedAssets = ReadManifest(setup, out manifestRelease);
+        var signedAssets = ReadManifest(signedManifest, out manifestRelease);
         string contentVersionFile = Path.Combine(root, VersionFile);
         string pendingVersionFile = Path.Combine(root, PendingFile);
         int currentVersion = ReadVersion(contentVersionFile);
@@ -191,26 +191,26 @@ internal static class SolbeVikUpdates
                 RejectReparsePoint(savedManifest);
                 // The full signed envelope is saved, not the parsed list, so the helper verifies
                 // the signature again before trusting it.
-                File.WriteAllBytes(savedManifest, setup);
+                File.WriteAllBytes(savedManifest, signedManifest);
                 string helperName = "SOLBEVIK-UpdateHelper-" + Guid.NewGuid().ToString("N") +
                     ".exe";
                 string helper = Path.Combine(stage, helperName);
                 // The running executable cannot replace itself, so a private copy finishes the update.
                 File.Copy(Assembly.GetExecutingAssembly().Location, helper);
-                string parentProcess = Process.GetCurrentProcess().Id.ToString(
+                string parentId = Process.GetCurrentProcess().Id.ToString(
                     CultureInfo.InvariantCulture);
                 // Leave current/pending versions untouched. The helper later advances them.
                 using(
-                    Process restart = Process.Start(
+                    Process helperProcess = Process.Start(
                         new ProcessStartInfo(helper,
-                            "--finish-launcher-update " + parentProcess)
+                            "--finish-launcher-update " + parentId)
                         {
                             UseShellExecute = false,
                             WorkingDirectory = root
                         })
                 )
                 {
-                    if(restart == null)
+                    if(helperProcess == null)
                         throw new IOException("Could not launch SOLBEVIK update helper.");
                 }
                 // Returns no status message because the release is not recorded as current until
@@ -576,10 +576,10 @@ internal static class SolbeVikUpdates
             throw new InvalidDataException("Invalid update envelope.");
         byte[] signature = Convert.FromBase64String(
             Encoding.ASCII.GetString(envelope, 0, separator));
-        byte[] setup = new byte[envelope.Length - separator - 1];
-        Buffer.BlockCopy(envelope, separator + 1, setup, 0, setup.Length);
+        byte[] manifest = new byte[envelope.Length - separator - 1];
+        Buffer.BlockCopy(envelope, separator + 1, manifest, 0, manifest.Length);
         using(
-            var publicKeys =
+            var publicKey =
                 new RSACryptoServiceProvider(new CspParameters(24))
         )
             using(
@@ -588,14 +588,14 @@ internal static class SolbeVikUpdates
                     Assembly.GetExecutingAssembly()
                         .GetManifestResourceStream("updatePublicKey")))
         {
-            publicKeys.PersistKeyInCsp = false;
-            publicKeys.FromXmlString(key.ReadToEnd());
-            if(!publicKeys.VerifyData(setup, "SHA256", signature))
+            publicKey.PersistKeyInCsp = false;
+            publicKey.FromXmlString(key.ReadToEnd());
+            if(!publicKey.VerifyData(manifest, "SHA256", signature))
                 throw new InvalidDataException("Invalid SOLBEVIK signature.");
         }
         // The decoder throws on invalid UTF-8 instead of replacing bytes, so malformed text cannot
         // pass as a manifest.
-        string[] lines = new UTF8Encoding(false, true).GetString(setup).Split('\n');
+        string[] lines = new UTF8Encoding(false, true).GetString(manifest).Split('\n');
         // The number of manifest lines is bounded.
         if(lines.Length < 3 || lines.Length > 2051 ||
            lines[0] != "SOLBEVIK-UPDATES-1" ||
