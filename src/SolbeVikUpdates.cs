@@ -242,8 +242,8 @@ internal static class SolbeVikUpdates
         {
             string replacedFile = BackupPath(stage, asset);
             try { File.Delete(replacedFile); }
-            catch(IOException ignored) { }
-            catch(UnauthorizedAccessException ignored) { }
+            catch(IOException) { }
+            catch(UnauthorizedAccessException) { }
         }
         return missingAssets.Count > 0 ? "تمّ تثبيت تحديث اللعبة." : "اللعبة محدّثة.";
     }
