@@ -41,8 +41,8 @@ internal static class SolbeVikUpdates
         // redirected elsewhere.
         string lockFile = Path.Combine(root, ".solbevik-update.lock");
         RejectReparsePoint(lockFile);
+        // A second launcher instance fails instead of updating files under an active game.
         using(
-            // A second launcher instance fails instead of updating files under an active game.
             FileStream handle = new FileStream(
                 lockFile,
                 FileMode.OpenOrCreate,
@@ -50,9 +50,9 @@ internal static class SolbeVikUpdates
                 FileShare.None)
         )
         {
-            return
-                // The update is applied under the same lock that prevents two launchers from updating together
-                ApplyLocked(root, progress);
+            // The update is applied under the same lock that prevents two launchers from updating
+            // together.
+            return ApplyLocked(root, progress);
         }
     }
     private static string ApplyLocked(
