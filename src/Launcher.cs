@@ -15,7 +15,7 @@ using System.Windows.Shapes;
 sealed class Launcher {
     const string Server = "203.0.113.10";
     const string Client = "SFrame81ArabicPerformance.exe";
-    const string Arguments = "/auth_ip:203.0.113.10 /auth_port:46615 /locale:Windows-1256 /country:ME /allow_double_exec:1 /commercial_shop:1 /cash:1 /winfps:1 /maxfps:120 /ui.duel_wager_enabled:1 /ui.duel_wager_server_ready:1 /ui.native_lion_review:1 /frame_metrics:1";
+    const string Arguments = "/auth_ip:" + Server + " /auth_port:46615 /locale:Windows-1256 /country:ME /allow_double_exec:1 /commercial_shop:1 /cash:1 /winfps:1 /maxfps:120 /ui.duel_wager_enabled:1 /ui.duel_wager_server_ready:1 /ui.native_lion_review:1 /frame_metrics:1";
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     private static extern uint GetShortPathName(string path, StringBuilder result, uint capacity);
     readonly Window window; readonly ImageBrush playPlate, readyPlate, progressFill; bool clientReady; bool updating;
