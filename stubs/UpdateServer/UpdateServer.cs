@@ -77,6 +77,8 @@ public sealed class UpdateServer : IDisposable
                 else if(path.StartsWith(prefix, StringComparison.Ordinal) && names.Contains(path.Substring(prefix.Length)))
                     body = File.ReadAllBytes(Path.Combine(folder, path.Substring(prefix.Length)));
                 response.StatusCode = body == null ? 404 : 200;
+                // Each test starts a new server on the same port, so no connection is kept for the next.
+                response.KeepAlive = false;
                 if(body != null)
                 {
                     response.ContentLength64 = body.Length;
